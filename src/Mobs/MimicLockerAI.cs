@@ -13,6 +13,8 @@ using UnityEngine.Events;
 namespace MobPack.Mobs;
 public class MimicLockerAI : MobAI
 {
+    private enum State { Idle, Eating }
+
     public InteractTrigger openTrigger;
     public Collider doorCollider;
     public NavMeshObstacle obstacle;
