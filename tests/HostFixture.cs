@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using System.Linq;
 using GameNetcodeStuff;
+using MobPack.Core;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -35,11 +38,22 @@ namespace MobPack.Tests
 
         public static PlayerControllerB Player(int i) => StartOfRound.Instance.allPlayerScripts[i];
 
-        /// <summary>Lands on a moon as the start does, with every player alive and player 0 at the entrance.</summary>
-        public static void Land(string moon = "Experimentation", int seed = 1)
+        /// <summary>Lands on a moon as the start does, with every player alive and player 0 at the entrance;
+        /// the host's spawn waves stay off unless asked for.</summary>
+        public static void Land(string moon = "Experimentation", int seed = 1, bool waves = false)
         {
             HostSession.Land(HostSession.Moon(moon), seed);
+            if (!waves) RoundManager.Instance.wavesSpawned = RoundManager.Waves;
             HostSession.Run(0.1f);
+        }
+
+        /// <summary>Spawns a registered mob as the host's waves do.</summary>
+        public static T Spawn<T>(Vector3 pos, float yRot = 0f) where T : MobAI
+        {
+            var type = MobSpawns.Entries.First(e => e.type.enemyPrefab.GetComponent<T>() != null).type;
+            NetworkObjectReference r = RoundManager.Instance.SpawnEnemyGameObject(pos, yRot, -1, type);
+            r.TryGet(out NetworkObject no);
+            return no.GetComponent<T>();
         }
     }
 

@@ -51,9 +51,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => parameters[name] = value;
         public float GetFloat(string name) => Get(name);
         public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => (int)Get(name);
         public void SetTrigger(string name) => parameters[name] = 1f;
-        public void ResetTrigger(string name) => parameters[name] = 0f;
 
         float Get(string name) => parameters.TryGetValue(name, out var v) ? v : 0f;
     }

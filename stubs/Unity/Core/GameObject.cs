@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_Comps[0];
-        public GameObject gameObject => this;
         public Scene scene => new Scene(transform.root.gameObject.m_Scene);
         public bool activeSelf => m_Active;
         public bool activeInHierarchy => m_Active && !m_Destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
