@@ -167,7 +167,7 @@ namespace GameNetcodeStuff
         {
             var item = currentlyHeldObjectServer;
             if (item == null) return;
-            Release(Array.IndexOf(ItemSlots, item), localItemHolder != null ? localItemHolder.position : transform.position + Vector3.up);
+            Release(Array.IndexOf(ItemSlots, item), transform.position + Vector3.up);
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
             if (!placeObject) return;

@@ -104,7 +104,9 @@ public static class HostSession
 
     public static void Leave()
     {
-        StartOfRound.Instance.ShipLeave();
+        var sor = StartOfRound.Instance;
+        sor.ShipLeave();
+        for (int i = 0; i < 1000 && !sor.inShipPhase; i++) EngineLoop.Step(Dt);
         EngineLoop.Step(Dt);
     }
 }

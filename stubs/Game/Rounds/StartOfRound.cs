@@ -1,5 +1,6 @@
 // Stand-in for the game's StartOfRound (players, the ship, landing and leaving), since the game cannot run here.
 using System;
+using System.Collections;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -13,6 +14,7 @@ public partial class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance;
     public static readonly Vector3 InsideSpawn = new Vector3(-27f, -100f, 3f);
     public static readonly Vector3 OutsideSpawn = new Vector3(3f, 0f, 13f);
+    public const float TakeOffSeconds = 3f;
 
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public GameObject[] allPlayerObjects = new GameObject[0];
@@ -88,15 +90,31 @@ public partial class StartOfRound : NetworkBehaviour
         if (inShipPhase || shipIsLeaving) return;
         shipIsLeaving = true;
         Console.WriteLine($"[Game] the ship is leaving {currentLevel.PlanetName}");
+        StartCoroutine(TakeOff());
+    }
+
+    // The leaving sequence runs over frames, as in the game: the ship lifts off, has left, then the
+    // round's objects go in steps and the moon unloads.
+    IEnumerator TakeOff()
+    {
+        yield return new WaitForSeconds(TakeOffSeconds);
         ShipHasLeft();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipHasLeft()
     {
+        StartCoroutine(EndOfRound());
+    }
+
+    IEnumerator EndOfRound()
+    {
         var rm = RoundManager.Instance;
+        yield return null;
         rm.UnloadSceneObjectsEarly();
+        yield return null;
         rm.DespawnPropsAtEndOfRound();
+        yield return null;
         UnloadMoon();
         foreach (var p in allPlayerScripts)
         {
@@ -131,10 +149,11 @@ public partial class StartOfRound : NetworkBehaviour
     {
         foreach (var p in allPlayerScripts)
         {
-            if (p == null || !p.isPlayerDead) continue;
+            if (p == null) continue;
+            p.health = 100;   // survivors heal up too
+            if (!p.isPlayerDead) continue;
             p.isPlayerDead = false;
             p.isPlayerControlled = true;
-            p.health = 100;
         }
         allPlayersDead = false;
     }

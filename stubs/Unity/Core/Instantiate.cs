@@ -89,7 +89,7 @@ namespace UnityEngine
         static bool Serialized(FieldInfo f)
         {
             var ft = f.FieldType;
-            if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || typeof(Delegate).IsAssignableFrom(ft)) return false;
+            if (f.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(ft)) return false;
             if (f.DeclaringType.Assembly == typeof(Object).Assembly) return true;
             if (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) return false;
             // The engine does not serialize dictionaries, sets and the like.
