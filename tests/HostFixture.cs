@@ -38,6 +38,13 @@ namespace MobPack.Tests
 
         public static PlayerControllerB Player(int i) => StartOfRound.Instance.allPlayerScripts[i];
 
+        /// <summary>Players keep what they hold across rounds: drops everything in the player's slots.</summary>
+        public static void DropAll(PlayerControllerB p)
+        {
+            foreach (var g in p.ItemSlots.ToArray())
+                if (g != null) { p.currentlyHeldObjectServer = g; p.DiscardHeldObject(); }
+        }
+
         /// <summary>Lands on a moon as the start does, with every player alive and player 0 at the entrance;
         /// the host's spawn waves stay off unless asked for.</summary>
         public static void Land(string moon = "Experimentation", int seed = 1, bool waves = false)

@@ -15,12 +15,6 @@ namespace MobPack.Tests
 
         static string[] Heard(EnemyAI mob) => mob.creatureVoice.played.Select(c => c.clip.name.Substring(8)).ToArray();
 
-        // Switches to each slot and drops what is there, so the player carries nothing from earlier rounds.
-        static void DropAll(PlayerControllerB p)
-        {
-            foreach (var g in p.ItemSlots.ToArray()) { p.currentlyHeldObjectServer = g; p.DiscardHeldObject(); }
-        }
-
         static void SetClock(float hour) => TimeOfDay.Instance.currentDayTime = (hour - 6f) * TimeOfDay.Instance.lengthOfHours;
 
         [Fact]
@@ -28,7 +22,7 @@ namespace MobPack.Tests
         {
             HostFixture.Land();
             var p = HostFixture.Player(0);
-            DropAll(p);
+            HostFixture.DropAll(p);
             var loot = Scrap(3);
             loot[0].SetScrapValue(100); loot[1].SetScrapValue(23); loot[2].SetScrapValue(0);
             p.PickUp(loot[0]); p.PickUp(loot[1]);
@@ -61,7 +55,7 @@ namespace MobPack.Tests
                 Assert.True(t.isEnemyDead);
                 Assert.Equal("Closed account.", t.scan.subText);
             }
-            finally { DropAll(p); }
+            finally { HostFixture.DropAll(p); }
         }
 
         [Fact]
@@ -118,7 +112,7 @@ namespace MobPack.Tests
             var tod = TimeOfDay.Instance;
             var loot = Scrap(2);
             loot[0].SetScrapValue(60); loot[1].SetScrapValue(50);
-            DropAll(HostFixture.Player(0));
+            HostFixture.DropAll(HostFixture.Player(0));
             HostFixture.Player(0).PickUp(loot[0]);
             loot[1].transform.position = new Vector3(0f, 1f, 0f);
             var t = HostFixture.Spawn<TallymanAI>(new Vector3(20f, -100f, 0f));
@@ -133,7 +127,7 @@ namespace MobPack.Tests
                 TallymanSettings.IncludeCarried = false;
                 Assert.True(under());                   // ship 50 alone < 100 owed
             }
-            finally { tod.profitQuota = quota; tod.quotaFulfilled = done; TallymanSettings.IncludeCarried = inc; DropAll(HostFixture.Player(0)); }
+            finally { tod.profitQuota = quota; tod.quotaFulfilled = done; TallymanSettings.IncludeCarried = inc; HostFixture.DropAll(HostFixture.Player(0)); }
         }
 
         [Fact]

@@ -13,9 +13,7 @@ namespace MobPack.Tests
         public UnlitHushTests() => Dispose();
         public void Dispose()
         {
-            foreach (var p in StartOfRound.Instance.allPlayerScripts)
-                foreach (var g in p.ItemSlots)
-                    if (g != null) { p.currentlyHeldObjectServer = g; p.DiscardHeldObject(); }
+            foreach (var p in StartOfRound.Instance.allPlayerScripts) HostFixture.DropAll(p);
         }
 
         // Player 0 landed inside; i stands at pos facing yaw (90 = down the hall, +x).
