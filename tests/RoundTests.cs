@@ -67,8 +67,8 @@ namespace MobPack.Tests
                 int mark = Mark();
                 HostFixture.Land("Assurance", 33);
                 var rm = RoundManager.Instance;
-                Assert.Contains(Since(mark), l => l.Contains($"test spawn: Mimic Locker at {rm.allEnemyVents[0].floorNode.position} (inside)"));
-                Assert.Contains(Since(mark), l => l.Contains($"test spawn: Bellwether at {rm.outsideAINodes[0].transform.position} (outside)"));
+                Assert.Single(Since(mark), l => l.Contains($"test spawn: Mimic Locker at {rm.allEnemyVents[0].floorNode.position} (inside)"));
+                Assert.Single(Since(mark), l => l.Contains($"test spawn: Bellwether at {rm.outsideAINodes[0].transform.position} (outside)"));
                 HostSession.Run(2.5f);
                 Assert.Equal(new[] { "Bellwether", "Mimic Locker" }, Object.FindObjectsOfType<MobAI>().Select(m => m.enemyType.enemyName).OrderBy(n => n));
                 Assert.NotEmpty(DecoyLocker.All);

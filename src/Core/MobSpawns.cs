@@ -116,9 +116,15 @@ namespace MobPack.Core
             catch (Exception e) { Plugin.Log.LogError("[MobPack] landing spawns failed: " + e); }
         }
 
+        // The postfix runs twice on a host (the ClientRpc is sent, then executed): one test spawn per landing.
+        private static string lastTestKey;
+
         private static void SpawnTests(RoundManager rm)
         {
             var level = rm.currentLevel;
+            var key = level?.levelID + ":" + StartOfRound.Instance.randomMapSeed;
+            if (key == lastTestKey) return;
+            lastTestKey = key;
             var vents = (rm.allEnemyVents ?? new EnemyVent[0]).Where(v => v != null && v.floorNode != null).ToArray();
             var nodes = (rm.outsideAINodes ?? new GameObject[0]).Where(o => o != null).ToArray();
             int vi = 0, oi = 0;

@@ -86,13 +86,35 @@ public partial class RoundManager : NetworkBehaviour
                 g.SetScrapValue(allScrapValue[i]);
     }
 
+    // Entered twice on the host as in the game: the caller sends it, the handler executes the body once.
     [ClientRpc]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishGeneratingNewLevelClientRpc()
     {
+        var nm = NetworkManager; if (nm == null || !nm.IsListening) return;
+        if (__rpc_exec_stage != __RpcExecStage.Execute && (nm.IsServer || nm.IsHost))
+        {
+            var w = __beginSendClientRpc(FinishGeneratingRpcId, default, RpcDelivery.Reliable);
+            __endSendClientRpc(ref w, FinishGeneratingRpcId, default, RpcDelivery.Reliable);
+        }
+        if (__rpc_exec_stage != __RpcExecStage.Execute || (!nm.IsClient && !nm.IsHost)) return;
+        __rpc_exec_stage = __RpcExecStage.Send;
         dungeonCompletedGenerating = true;
         foreach (var b in FindObjectsOfType<BreakerBox>()) { b.isPowerOn = true; b.leversSwitchedOff = 0; }
         TurnOnAllLights(true);
+    }
+
+    const uint FinishGeneratingRpcId = 192551691u;
+
+    protected override void __initializeRpcs()
+    {
+        __registerRpc(FinishGeneratingRpcId, (target, reader, rpcParams) =>
+        {
+            target.__rpc_exec_stage = __RpcExecStage.Execute;
+            ((RoundManager)target).FinishGeneratingNewLevelClientRpc();
+            target.__rpc_exec_stage = __RpcExecStage.Send;
+        }, nameof(FinishGeneratingNewLevelClientRpc));
+        base.__initializeRpcs();
     }
 
     void Update()
