@@ -37,8 +37,10 @@ namespace MobPack.Tests
                 Assert.InRange(Vector3.Distance(t.transform.position, p.transform.position), 1f, TallymanSettings.FollowDistance + 1f);
 
                 SetClock(17f);
+                int heard = Heard(t).Length;
                 HostSession.Run(8f);
                 Assert.Equal("AUDIT", t.scan.subText);
+                Assert.Equal(new[] { "tv_shriek", "tv_short" }, Heard(t).Skip(heard).SkipWhile(k => k != "tv_shriek").Take(2));
                 Assert.True(HostFixture.Logged("Tallyman HOSTILE: ship 0 + carried 123 vs owed 130"));
                 Assert.True(p.health < 100);
 

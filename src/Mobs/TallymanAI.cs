@@ -269,6 +269,8 @@ namespace MobPack.Mobs
                 {
                     SwitchToBehaviourState(want);
                     VerdictClientRpc(hostile, under);
+                    // The first taunt waits as the later ones do, so it does not cut the verdict short.
+                    if (hostile) verdictTimer = UnityEngine.Random.Range(6f, 11f);
                     Plugin.Log.LogInfo($"[MobPack] Tallyman {(hostile ? "HOSTILE" : "passive")}: ship {lastShip} + carried {lastCarried} vs owed {lastOwed} (late={late}, angry={angry}).");
                 }
                 else if (late && evalDone && under != lastUnder && !angry && !hostile)
@@ -556,6 +558,7 @@ namespace MobPack.Mobs
                 {
                     SwitchToBehaviourState(hostileState);
                     VerdictClientRpc(true, false);
+                    verdictTimer = UnityEngine.Random.Range(6f, 11f);
                     // Pushes the next scheduled verdict 5 seconds out. Anger keeps him hostile
                     // until angryUntil passes, and the first verdict after that can calm him if
                     // the quota is covered.
