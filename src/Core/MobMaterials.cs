@@ -216,10 +216,15 @@ namespace MobPack.Core
             // LoadImage resizes this 2x2 texture. Its pixels are copied out and the temporary
             // texture is destroyed.
             var t = new Texture2D(2, 2, TextureFormat.RGBA32, false, linear);
-            if (!ImageConversion.LoadImage(t, MobModels.Res(res), false)) throw new Exception("decode " + res);
-            int w = t.width, h = t.height;
-            var px = t.GetPixels32();
-            UnityEngine.Object.Destroy(t);
+            int w, h;
+            Color32[] px;
+            try
+            {
+                if (!ImageConversion.LoadImage(t, MobModels.Res(res), false)) throw new Exception("decode " + res);
+                w = t.width; h = t.height;
+                px = t.GetPixels32();
+            }
+            finally { UnityEngine.Object.Destroy(t); }
             for (int i = 0; i < px.Length; i++)
             {
                 var c = px[i];

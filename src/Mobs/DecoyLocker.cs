@@ -74,6 +74,7 @@ namespace MobPack.Mobs
             }
             catch { }
             door = open.Value ? 108f : 0f;
+            rig.Pose(iDoor, new Vector3(0f, -door, 0f));
         }
 
         public override void OnNetworkSpawn() { base.OnNetworkSpawn(); Init(); }

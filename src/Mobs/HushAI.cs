@@ -200,6 +200,8 @@ namespace MobPack.Mobs
                 // 1.1 m short of them along the straight line from its spot, without sampling.
                 if (!NavMesh.SamplePosition(to - tgt.transform.forward * 1.1f, out var b, 1.5f, NavMesh.AllAreas))
                     b.position = to - (to - from).normalized * 1.1f;
+                // A watched spot holds it, as on a far hop.
+                if (AnyoneSees(Points(b.position))) return;
                 // Kind 2 means alone and kind 1 means not alone. The target id lets that player's
                 // client play the stinger.
                 Hop(b.position, to, alone ? 2 : 1, Horror.IdOf(tgt));

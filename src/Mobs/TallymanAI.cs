@@ -553,7 +553,7 @@ namespace MobPack.Mobs
                 angryUntil = Time.time + TallymanSettings.AngrySeconds;
                 // The next interval keeps this player while they stay alive, inside and
                 // targetable, because attachment is sticky.
-                if (playerWhoHit != null) targetPlayer = playerWhoHit;
+                if (playerWhoHit != null) { targetPlayer = playerWhoHit; TargetClientRpc((int)playerWhoHit.playerClientId); }
                 if (currentBehaviourStateIndex != hostileState)
                 {
                     SwitchToBehaviourState(hostileState);
