@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using LethalLib.Extras;
 using LethalLib.Modules;
 using MobPack.Core;
 using Unity.Netcode;

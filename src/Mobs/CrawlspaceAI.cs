@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using GameNetcodeStuff;
 using MobPack.Core;
 using Unity.Netcode;
-using Unity.Profiling;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;

@@ -89,9 +89,3 @@ namespace LethalLib.Modules
         }
     }
 }
-
-namespace LethalLib.Extras
-{
-    // The plug-in imports this namespace but uses none of its types; one type keeps the namespace present.
-    internal static class Namespace { }
-}
