@@ -23,10 +23,10 @@ public class Plugin : BaseUnityPlugin
     {
         // Wraps one mob's registration so that its exception is logged and the remaining mobs
         // still register.
-        void Reg(string name, System.Action g)
+        void Reg(string name, Action g)
         {
             try { g(); }
-            catch (System.Exception e) { Log.LogError($"MobPack: {name} failed to register: {e}"); }
+            catch (Exception e) { Log.LogError($"MobPack: {name} failed to register: {e}"); }
         }
         // Set before any Reg call, because Reg's catch block logs through this field.
         Log = Logger;
@@ -53,7 +53,7 @@ public class Plugin : BaseUnityPlugin
         // Models and audio load before any registration. If either fails, Awake returns, so no mob
         // registers and cleanup and spawn setup never run.
         try { MobModels.Load(); MobAudio.Load(); }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Log.LogError("MobPack: failed to load embedded models/audio, no mobs registered: " + e);
             return;
@@ -72,7 +72,7 @@ public class Plugin : BaseUnityPlugin
 
         MobCleanup.Init();
         MobSpawns.Init();
-        Log.LogInfo($"{"Mega Noodle Mob Pack"} {"1.2.1"} loaded: {MobSpawns.Entries.Count} mob(s) enabled.");
+        Log.LogInfo($"Mega Noodle Mob Pack 1.2.1 loaded: {MobSpawns.Entries.Count} mob(s) enabled.");
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public class Plugin : BaseUnityPlugin
     {
         // Only this plugin's own assembly is scanned, so other mods' initializers are not run
         // here.
-        Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+        Assembly assembly = Assembly.GetExecutingAssembly();
         foreach (Type type in assembly.GetTypes())
         {
             foreach (MethodInfo method in type.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
