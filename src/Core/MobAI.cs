@@ -182,11 +182,11 @@ namespace MobPack.Core
         }
 
         /// <summary>Camera shake on the local player.</summary>
-        protected static void Shake(UnityEngine.Vector3 at, float big, float small)
+        protected static void Shake(Vector3 at, float big, float small)
         {
             var p = LocalPlayer;
             if (p == null || HUDManager.Instance == null) return;
-            float d = UnityEngine.Vector3.Distance(p.transform.position, at);
+            float d = Vector3.Distance(p.transform.position, at);
             // Expects big < small. With 5 and 15, a distance of 3 gives a big shake, 10 a small
             // one and 20 none.
             if (d < big) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
@@ -212,7 +212,7 @@ namespace MobPack.Core
             {
                 // The enemy reference and the mob's player slot are cleared only if they still
                 // point at each other. This leaves another mob's hold intact.
-                if (victim.inAnimationWithEnemy == (EnemyAI)this) victim.inAnimationWithEnemy = null;
+                if (victim.inAnimationWithEnemy == this) victim.inAnimationWithEnemy = null;
                 victim.inSpecialInteractAnimation = false;
                 if (inSpecialAnimationWithPlayer == victim) inSpecialAnimationWithPlayer = null;
                 OnVictimFreed(victim);
@@ -224,14 +224,14 @@ namespace MobPack.Core
         protected virtual void OnVictimFreed(PlayerControllerB p) { }
 
         /// <summary>Move the local player without the CharacterController fighting back.</summary>
-        protected static void PutLocal(PlayerControllerB p, UnityEngine.Vector3 pos)
+        protected static void PutLocal(PlayerControllerB p, Vector3 pos)
         {
             p.transform.position = pos;
             Physics.SyncTransforms();
         }
 
         /// <summary>Safe hit: never kills unless allowed; the mob picks his finisher.</summary>
-        protected static void HurtLocal(PlayerControllerB p, int dmg, bool canKill, CauseOfDeath cause, UnityEngine.Vector3 force = default)
+        protected static void HurtLocal(PlayerControllerB p, int dmg, bool canKill, CauseOfDeath cause, Vector3 force = default)
         {
             if (!IsLocal(p) || p.isPlayerDead || dmg <= 0) return;
             // When a kill is not allowed, damage is capped so the player keeps 1 hp. For example,

@@ -143,11 +143,11 @@ namespace MobPack.Core
             if (m.HasProperty("_Color")) m.SetColor("_Color", col);
             float tile = set != null && p.tile > 0f ? p.tile : 1f;
             // With no texture set, the grime texture tints the base colour.
-            if (m.HasProperty("_BaseColorMap")) m.SetTexture("_BaseColorMap", set != null ? (Texture)set.a : grime);
+            if (m.HasProperty("_BaseColorMap")) m.SetTexture("_BaseColorMap", set != null ? set.a : grime);
             if (m.HasProperty("_BaseColorMap_ST")) m.SetVector("_BaseColorMap_ST", new Vector4(tile, tile, 0f, 0f));
             if (m.HasProperty("_UVMappingMask")) m.SetVector("_UVMappingMask", new Vector4(1f, 0f, 0f, 0f));
             bool usingNormal = set != null && basis == rich && richNormal;
-            if (m.HasProperty("_NormalMap")) m.SetTexture("_NormalMap", usingNormal ? (Texture)set.n : flatNormal);
+            if (m.HasProperty("_NormalMap")) m.SetTexture("_NormalMap", usingNormal ? set.n : flatNormal);
             // Textured normal strength is at least 0.05; the flat normal uses scale 1.
             if (m.HasProperty("_NormalScale")) m.SetFloat("_NormalScale", usingNormal ? Mathf.Max(0.05f, p.normalStr) : 1f);
             if (m.IsKeywordEnabled("_MASKMAP") && m.HasProperty("_MaskMap"))

@@ -266,7 +266,7 @@ namespace MobPack.Mobs
                     foreach (var e in enemies.ToList())
                     {
                         // Bellwethers never lure each other.
-                        if (e == null || e == (EnemyAI)this || e is BellwetherAI) continue;
+                        if (e == null || e == this || e is BellwetherAI) continue;
                         // Only enemies this client owns are redirected.
                         if (e.isEnemyDead || !e.IsOwner || !e.isOutside) continue;
                         if (e.agent == null || !e.agent.enabled || !e.agent.isOnNavMesh) continue;
@@ -281,7 +281,7 @@ namespace MobPack.Mobs
                             if (BellwetherSettings.OverrideChasing) e.movingTowardsTargetPlayer = false;
                             // Each enemy gets its own bearing, 6 m out, so they don't all stack on
                             // one point. Index 3 gives 3 × 47 = 141°.
-                            Vector3 dest = transform.position + Quaternion.Euler(0f, (float)((e.thisEnemyIndex * 47) % 360), 0f) * Vector3.forward * 6f;
+                            Vector3 dest = transform.position + Quaternion.Euler(0f, (e.thisEnemyIndex * 47) % 360, 0f) * Vector3.forward * 6f;
                             // Snaps to the navmesh within 6 m using the enemy's own area mask;
                             // otherwise it keeps the raw point.
                             if (NavMesh.SamplePosition(dest, out var h, 6f, e.agent.areaMask)) dest = h.position;

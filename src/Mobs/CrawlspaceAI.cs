@@ -209,7 +209,7 @@ namespace MobPack.Mobs
                 // Finds the floor under the door, casting down from 1 m above it over 3 m.
                 if (doors != null && Physics.Raycast(doors.transform.position + Vector3.up * 1f, Vector3.down, out var hit, 3f, Horror.SightMask, QueryTriggerInteraction.Ignore))
                 {
-                    Vector3 back = (p.transform.position - doors.transform.position); back.y = 0f;
+                    Vector3 back = p.transform.position - doors.transform.position; back.y = 0f;
                     // The player must be more than 0.5 m from the door (0.25 squared). A zero
                     // direction would give LookRotation no yaw.
                     if (back.sqrMagnitude > 0.25f)
@@ -329,7 +329,7 @@ namespace MobPack.Mobs
         [ClientRpc]
         void ReleaseClientRpc()
         {
-            Play("crawl_release", 1.1f, UnityEngine.Random.Range(0.95f, 1.1f), true);
+            Play("crawl_release", 1.1f, Random.Range(0.95f, 1.1f), true);
             var v = victim;
             // Only the victim's client moves its own player back to the grab start.
             if (v != null && IsLocal(v)) Horror.SafeRelease(v, grabStart);

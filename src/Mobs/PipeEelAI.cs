@@ -209,7 +209,7 @@ It strikes from a vent, clamps onto an employee with a round mouth full of hooke
                 // The interval is jittered, so 45 s becomes anywhere from 36 to 58.5 s.
                 relocateTimer = PipeEelSettings.Relocate * UnityEngine.Random.Range(0.8f, 1.3f);
                 // Lean its new spot towards someone so the move is worth seeing.
-                GameNetcodeStuff.PlayerControllerB lead = StartOfRound.Instance.allPlayerScripts
+                PlayerControllerB lead = StartOfRound.Instance.allPlayerScripts
                     .Where(p => Alive(p) && p.isInsideFactory).OrderBy(_ => UnityEngine.Random.value).FirstOrDefault();
                 PickVent(lead != null ? lead.transform.position : mouth, true);
                 return;

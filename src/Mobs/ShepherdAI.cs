@@ -24,7 +24,7 @@ namespace MobPack.Mobs
     // The Weeping Shepherd. Cries out in the distance while it walks to its lair, and
     // when someone comes close enough, it HUNTS them. Slow — a player walks faster —
     // but it keeps coming, and once its prey is cornered it lunges.
-    public class ShepherdAI : MobPack.Core.MobAI
+    public class ShepherdAI : MobAI
     {
         internal static void Register(ConfigFile cfg)
         {

@@ -481,7 +481,7 @@ namespace MobPack.Mobs
         {
             foreach (string key in seq)
             {
-                var clip = MobPack.Core.MobAudio.Get(key);
+                var clip = MobAudio.Get(key);
                 // Keys with no loaded clip are skipped without any pause, so a missing word just
                 // shortens the sentence.
                 if (clip == null || creatureVoice == null) continue;
@@ -609,7 +609,7 @@ namespace MobPack.Mobs
 
             // Speed comes from how the transform actually moved between frames, not from the
             // agent, so the walk pose follows whatever moves him.
-            Vector3 vel = (transform.position - lastPos);
+            Vector3 vel = transform.position - lastPos;
             lastPos = transform.position;
             float speed = dt > 0f ? new Vector3(vel.x, 0, vel.z).magnitude / dt : 0f;
             // Below 0.25 m/s the gait fades out over a quarter second.
@@ -665,7 +665,7 @@ namespace MobPack.Mobs
             rig.Pose(iArmLLow, new Vector3(-4f * tap, 0, 0));
 
             Vector3 head = new Vector3(8, 0, -6);
-            var look = MobPack.Core.MobAI.PlayerById(lookAt);
+            var look = PlayerById(lookAt);
             // Turn the head toward whoever he is looking at, within a limited band.
             if (look != null && iHead >= 0)
             {

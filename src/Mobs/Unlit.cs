@@ -213,7 +213,7 @@ namespace MobPack.Mobs
             if (player == null) return;
             contactCd = 1.2f;
             int dmg = currentBehaviourStateIndex == 2 ? UnlitSettings.RushDamage : UnlitSettings.ContactDamage;
-            Vector3 from = (player.transform.position - transform.position); from.y = 0f;
+            Vector3 from = player.transform.position - transform.position; from.y = 0f;
             // A hit that would drop health to 0 or below kills outright. For example, 40 health
             // and 70 rush damage gives a kill with knockback 8 instead of damage with knockback 5.
             if (dmg >= 100 || player.health - dmg <= 0) player.KillPlayer(from.normalized * 8f, true, CauseOfDeath.Mauling);

@@ -437,12 +437,12 @@ namespace MobPack.Mobs
                     // The clone's local scale is the original's world scale, so it matches the
                     // original's size only when the anchor's own world scale is 1.
                     tag.transform.localScale = p.usernameCanvas.transform.lossyScale;
-                    foreach (var t in tag.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true)) t.text = wornName;
+                    foreach (var t in tag.GetComponentsInChildren<TextMeshProUGUI>(true)) t.text = wornName;
 
                     // The clone can come over with its canvas and text disabled, so
                     // force the whole hierarchy on.
                     foreach (var cv in tag.GetComponentsInChildren<Canvas>(true)) cv.enabled = true;
-                    foreach (var tmp in tag.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true))
+                    foreach (var tmp in tag.GetComponentsInChildren<TextMeshProUGUI>(true))
                     { tmp.enabled = true; tmp.gameObject.SetActive(true); }
                     // The fade in MobUpdate works on this group when there is one.
                     tagGroup = tag.GetComponentInChildren<CanvasGroup>(true);
