@@ -377,7 +377,7 @@ namespace MobPack.Core
                 // sends the player to the fallback.
                 if (Penetration(p, cc, mask).sqrMagnitude > 0.0036f)
                 {
-                    Put(p, fallback)        ;   // safest reachable spot
+                    Put(p, fallback);   // safest reachable spot
                 }
             }
             catch (System.Exception ex)

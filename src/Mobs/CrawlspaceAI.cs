@@ -378,7 +378,6 @@ namespace MobPack.Mobs
             int s = currentBehaviourStateIndex;
             if (s != lastState) { lastState = s; }
 
-            var me = MobAI.LocalPlayer;
             // wall scratching while reaching
             if (s == 1)
             {

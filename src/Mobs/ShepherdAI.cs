@@ -207,8 +207,7 @@ namespace MobPack.Mobs
             if (p2 == null || !Horror.Alive(p2) || !p2.isInsideFactory
                 || Vector3.Distance(p2.transform.position, transform.position) > ShepherdSettings.AggroRange * 2.2f)
             {
-                var near = heard;
-                if (near != null) { targetPlayer = near; lostT = 0f; }
+                if (heard != null) { targetPlayer = heard; lostT = 0f; }
                 else
                 {
                     lostT += def;

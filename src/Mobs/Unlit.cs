@@ -322,8 +322,7 @@ namespace MobPack.Mobs
             // until someone comes close.
             if (whisperCd <= 0f)
             {
-                var p = MobAI.LocalPlayer;
-                if (p != null && Vector3.Distance(p.transform.position, transform.position) < 16f)
+                if (lp != null && Vector3.Distance(lp.transform.position, transform.position) < 16f)
                 { whisperCd = Random.Range(9f, 18f); Play("unlit_whisper" + Random.Range(0, 4), 0.8f, Random.Range(0.9f, 1.05f)); }
             }
 
