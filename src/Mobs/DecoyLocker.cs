@@ -73,7 +73,7 @@ namespace MobPack.Mobs
                 if (me != null && me.itemAudio != null && sfx != null) sfx.outputAudioMixerGroup = me.itemAudio.outputAudioMixerGroup;
             }
             catch { }
-            door = open.Value ? 108f : 0f;
+            door = open.Value ? LockerKit.OpenAngle : 0f;
             rig.Pose(iDoor, new Vector3(0f, -door, 0f));
         }
 
@@ -108,13 +108,13 @@ namespace MobPack.Mobs
         void Update()
         {
             if (!inited) return;
-            float target = open.Value ? 108f : 0f;
+            float target = open.Value ? LockerKit.OpenAngle : 0f;
             if (Mathf.Abs(door - target) > 0.01f)
             {
                 door = Mathf.MoveTowards(door, target, (open.Value ? 240f : 300f) * Time.deltaTime);
                 rig.Pose(iDoor, new Vector3(0f, -door, 0f));
             }
-            if (trigger != null) trigger.hoverTip = open.Value ? "Close locker : [E]" : "Open locker : [E]";
+            if (trigger != null) trigger.hoverTip = open.Value ? "Close locker : [E]" : LockerKit.Tip;
         }
 
         internal void HideLocal()

@@ -48,7 +48,7 @@ namespace MobPack.Mobs
     public class TallymanAI : MobAI
     {
         /// <summary>
-        /// These values are what DoAIInterval writes as 0 and 1 when it switches state.
+        /// The behaviour states DoAIInterval switches between.
         /// </summary>
         const int calmState = 0, hostileState = 1;
 
@@ -262,7 +262,7 @@ namespace MobPack.Mobs
                 bool under  = late && EvaluateUnder();
                 bool angry  = Time.time < angryUntil;
                 bool hostile = under || angry;
-                int want = hostile ? 1 : 0;
+                int want = hostile ? hostileState : calmState;
                 // The verdict is only announced on a change of state, so clients do not hear it
                 // repeated every 5 seconds.
                 if (want != currentBehaviourStateIndex)
