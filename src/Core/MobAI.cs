@@ -38,9 +38,9 @@ namespace MobPack.Core
                 // item mixer group. Nothing changes when there is no local player or group, and
                 // errors are ignored so Start still finishes.
                 var lp = LocalPlayer;
-                var _amg = lp != null && lp.itemAudio != null ? lp.itemAudio.outputAudioMixerGroup : null;
-                if (_amg != null)
-                    foreach (var _src in GetComponentsInChildren<AudioSource>(true)) _src.outputAudioMixerGroup = _amg;
+                var group = lp != null && lp.itemAudio != null ? lp.itemAudio.outputAudioMixerGroup : null;
+                if (group != null)
+                    foreach (var src in GetComponentsInChildren<AudioSource>(true)) src.outputAudioMixerGroup = group;
             }
             catch { }
             OnMobStart();

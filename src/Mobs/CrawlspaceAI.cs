@@ -75,8 +75,8 @@ namespace MobPack.Mobs
                     "low down. Move away from the wall. If it gets your ankle it will drag you into the " +
                     "corner and hold you there. Struggle (mash jump), or have a teammate hit the hand."
             };
-            MobFactory.Build<CrawlspaceAI>(spec, out var type, out var nn, out var kw);
-            LethalLib.Modules.Enemies.RegisterEnemy(type, rarity, LethalLib.Modules.Levels.LevelTypes.None, LethalLib.Modules.Enemies.SpawnType.Default, nn, kw);
+            MobFactory.Build<CrawlspaceAI>(spec, out var type, out var node, out var kw);
+            LethalLib.Modules.Enemies.RegisterEnemy(type, rarity, LethalLib.Modules.Levels.LevelTypes.None, LethalLib.Modules.Enemies.SpawnType.Default, node, kw);
             MobSpawns.Entries.Add(new MobSpawns.Entry { type = type, rarity = Mathf.Max(0, rarity), moons = moons, outside = false });
             Plugin.Log.LogInfo($"Crawlspace registered (weight {rarity}, moons '{moons}', grab {CrawlSettings.GrabRange}m, struggle {CrawlSettings.StrugglePresses}).");
         }
@@ -204,17 +204,17 @@ namespace MobPack.Mobs
 
             if (CrawlSettings.UnderDoors && Random.value < 0.4f)
             {
-                var doors = Object.FindObjectsOfType<DoorLock>().Where(dl => dl != null && Vector3.Distance(dl.transform.position, p.transform.position) < 7f)
+                var door = Object.FindObjectsOfType<DoorLock>().Where(dl => dl != null && Vector3.Distance(dl.transform.position, p.transform.position) < 7f)
                     .OrderBy(dl => Vector3.Distance(dl.transform.position, p.transform.position)).FirstOrDefault();
                 // Finds the floor under the door, casting down from 1 m above it over 3 m.
-                if (doors != null && Physics.Raycast(doors.transform.position + Vector3.up * 1f, Vector3.down, out var hit, 3f, Horror.SightMask, QueryTriggerInteraction.Ignore))
+                if (door != null && Physics.Raycast(door.transform.position + Vector3.up * 1f, Vector3.down, out var hit, 3f, Horror.SightMask, QueryTriggerInteraction.Ignore))
                 {
-                    Vector3 back = p.transform.position - doors.transform.position; back.y = 0f;
+                    Vector3 back = p.transform.position - door.transform.position; back.y = 0f;
                     // The player must be more than 0.5 m from the door (0.25 squared). A zero
                     // direction would give LookRotation no yaw.
                     if (back.sqrMagnitude > 0.25f)
                     {
-                        spot = new Vector3(doors.transform.position.x, hit.point.y + 0.06f, doors.transform.position.z);
+                        spot = new Vector3(door.transform.position.x, hit.point.y + 0.06f, door.transform.position.z);
                         yaw = Quaternion.LookRotation(back).eulerAngles.y;
                         return true;
                     }

@@ -164,20 +164,20 @@ It strikes from a vent, clamps onto an employee with a round mouth full of hooke
     }
 
     [ClientRpc]
-    private void HomeClientRpc(Vector3 m, Vector3 o, Vector3 f)
+    private void HomeClientRpc(Vector3 mouthAt, Vector3 outward, Vector3 floorAt)
     {
-        mouth = m;
+        mouth = mouthAt;
         // outDir is never zero; At, Retreat and the lip point all rely on it.
-        outDir = o.sqrMagnitude > 0.01f ? o.normalized : Vector3.up;
-        floor = f;
+        outDir = outward.sqrMagnitude > 0.01f ? outward.normalized : Vector3.up;
+        floor = floorAt;
         homed = true;
         // Sit on the vent.  Zeroing yaw would leave it pointing away from the duct.
         Vector3 flat = new Vector3(outDir.x, 0, outDir.z);
         // When outDir is near vertical, yaw 0 is used.
         float yaw = flat.sqrMagnitude > 0.01f ? Quaternion.LookRotation(flat).eulerAngles.y : 0f;
-        transform.position   = m;
+        transform.position   = mouthAt;
         transform.rotation    = Quaternion.Euler(0, yaw, 0);
-        serverPosition       = m;
+        serverPosition       = mouthAt;
         targetYRotation      = yaw;
         // The body is not hidden while a strike coroutine is still running.
         if (strike == null) SetOut(false);

@@ -158,7 +158,7 @@ namespace MobPack.Mobs
         {
             base.DoAIInterval();
             if (isEnemyDead || removing || StartOfRound.Instance.allPlayersDead || agent == null) return;
-            float def = AIIntervalTime;
+            float dt = AIIntervalTime;
             if (!hasLair) PickLair();
 
             // A stun halts movement but keeps the current state and target.
@@ -188,10 +188,10 @@ namespace MobPack.Mobs
                 agent.speed = ShepherdSettings.Speed;
                 // 2 m is the arrival radius. Inside it, the Shepherd stands still at the lair.
                 if (d > 2f) SetDestinationToPosition(lair, true);
-                else { agent.speed = 0f; cryCd -= def; }   // pauses a while at the lair
+                else { agent.speed = 0f; cryCd -= dt; }   // pauses a while at the lair
                 // The cry timer drains at 35% while walking and in full at the lair. A 14 s gap
                 // takes 40 s on the move.
-                if (d > 2f) cryCd -= def * 0.35f;
+                if (d > 2f) cryCd -= dt * 0.35f;
                 if (cryCd <= 0f)
                 {
                     cryCd = Random.Range(ShepherdSettings.CryMin, ShepherdSettings.CryMax);
@@ -210,7 +210,7 @@ namespace MobPack.Mobs
                 if (heard != null) { targetPlayer = heard; lostT = 0f; }
                 else
                 {
-                    lostT += def;
+                    lostT += dt;
                     agent.speed = ShepherdSettings.Speed * 0.6f;   // slows down while its prey is lost
                     // About 5 s of intervals with nobody in range sends it back to crying. The
                     // short 4–10 s cooldown makes it cry again soon.

@@ -28,7 +28,7 @@ namespace MobPack.Mobs
         /// <summary>The suited figure keeps the same part layout as the bare one so its poses line up.</summary>
         public MobRig suitRig;
         /// <summary>Part indices in the bare rig and in the suited rig, in PartNames order</summary>
-        int[] sk, su;
+        int[] bareParts, suitParts;
         /// <summary>
         /// -1 means no kill yet. Every "has it worn someone" test in this class is wornId &gt;= 0,
         /// and a kill sets it on every client.
@@ -130,10 +130,10 @@ namespace MobPack.Mobs
 
         protected override void OnMobStart()
         {
-            sk = PartNames.Select(n => rig.PartIndex(n)).ToArray();
-            // Without a suit rig, su is the bare indices. MobUpdate also treats it as unsuited
+            bareParts = PartNames.Select(n => rig.PartIndex(n)).ToArray();
+            // Without a suit rig, suitParts is the bare indices. MobUpdate also treats it as unsuited
             // then, so r and k always come from the same rig.
-            su = suitRig != null ? PartNames.Select(n => suitRig.PartIndex(n)).ToArray() : sk;
+            suitParts = suitRig != null ? PartNames.Select(n => suitRig.PartIndex(n)).ToArray() : bareParts;
 
             // Both rigs are built and parked, the bare one shown.
             try
@@ -347,11 +347,11 @@ namespace MobPack.Mobs
             {
                 // The suit the victim is wearing right now is what it copies.
                 int suitId = p.currentSuitID;
-                int victim = Horror.IdOf(p);
+                int victimId = Horror.IdOf(p);
                 p.KillPlayer(Vector3.zero, false, CauseOfDeath.Mauling);
-                // suitId and victim were read before KillPlayer, so the copy uses what the player
+                // suitId and victimId were read before KillPlayer, so the copy uses what the player
                 // wore at the moment of death.
-                WearServerRpc(victim, suitId);
+                WearServerRpc(victimId, suitId);
             }
             else
             {
@@ -510,7 +510,7 @@ namespace MobPack.Mobs
             if (contactCd > 0) contactCd -= dt;
             bool suited = wornId >= 0 && suitRig != null;
             MobRig r = suited ? suitRig : rig;
-            int[] k = suited ? su : sk;
+            int[] k = suited ? suitParts : bareParts;
 
             if (isEnemyDead)
             {
