@@ -353,18 +353,4 @@ namespace MobPack.Mobs
             rig.Pose(iLegR, new Vector3(-30f * sw, 0f, 0f));
         }
     }
-
-    internal static class WearerSettings
-    {
-        internal static float LurkSpeed = 3.6f;
-        internal static float WalkSpeed = 3.8f;
-        internal static float ChaseSpeed = 6.5f;
-        internal static float AttackRange = 4f;
-        internal static float LoneRadius = 10f;
-        internal static int Damage = 100;
-        internal static int HP = 5;
-        internal static bool CopySuit = true;
-        internal static bool NameTag = true;
-        internal static bool Voice = true;
-    }
 }

@@ -11,6 +11,20 @@ using UnityEngine.AI;
 
 namespace MobPack.Mobs
 {
+    internal static class WearerSettings
+    {
+        internal static float LurkSpeed = 3.6f;
+        internal static float WalkSpeed = 3.8f;
+        internal static float ChaseSpeed = 6.5f;
+        internal static float AttackRange = 4f;
+        internal static float LoneRadius = 10f;
+        internal static int Damage = 100;
+        internal static int HP = 5;
+        internal static bool CopySuit = true;
+        internal static bool NameTag = true;
+        internal static bool Voice = true;
+    }
+
     // "The Wearer". Before its first kill it wanders and hunts players it can see
     // who have no teammate nearby. A kill makes it wear the victim: it swaps to a
     // suited body, copies their suit material, takes their name for the scan node
