@@ -1,8 +1,3 @@
-using MobPack.Core;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.AI;
-
 namespace MobPack.Mobs
 {
     internal static class HushSettings

@@ -1,11 +1,3 @@
-using System;
-using GameNetcodeStuff;
-using MobPack.Core;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.AI;
-using Object = UnityEngine.Object;
-
 namespace MobPack.Mobs
 {
     // Values the prefab cannot carry: the stalk that ends the hunt, and the scare.

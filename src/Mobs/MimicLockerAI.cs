@@ -84,7 +84,7 @@ public class MimicLockerAI : MobAI
 
         if (DecoySettings.Enabled) DecoyLocker.Build();
 
-        Enemies.RegisterEnemy(type, rarity, LethalLib.Modules.Levels.LevelTypes.None, Enemies.SpawnType.Default, node, infoKeyword);
+        Enemies.RegisterEnemy(type, rarity, Levels.LevelTypes.None, Enemies.SpawnType.Default, node, infoKeyword);
         // LevelTypes.None registers it for no moons through LethalLib. The moon filter and the
         // rarity, floored at 0, go through the MobSpawns entry instead.
         MobSpawns.Entries.Add(new MobSpawns.Entry { type = type, rarity = Mathf.Max(0, rarity), moons = moons, outside = false });

@@ -1,10 +1,3 @@
-using BepInEx.Configuration;
-using GameNetcodeStuff;
-using LethalLib.Modules;
-using MobPack.Core;
-using Unity.Netcode;
-using UnityEngine;
-
 namespace MobPack.Mobs
 {
     /// <summary>

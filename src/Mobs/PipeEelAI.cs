@@ -80,7 +80,7 @@ A long, pale, slimy eel that lives in the ventilation ducts of abandoned facilit
 It strikes from a vent, clamps onto an employee with a round mouth full of hooked teeth, and drags them a few metres across the floor before letting go and slithering back into the pipes. It rarely does serious harm - it seems to be testing you. A hit while it is out makes it let go at once."
         };
         MobFactory.Build<PipeEelAI>(spec, out EnemyType type, out TerminalNode info, out TerminalKeyword kw);
-        Enemies.RegisterEnemy(type, rarity, LethalLib.Modules.Levels.LevelTypes.None, Enemies.SpawnType.Default, info, kw);
+        Enemies.RegisterEnemy(type, rarity, Levels.LevelTypes.None, Enemies.SpawnType.Default, info, kw);
         Entries.Add(new Entry { type = type, rarity = Mathf.Max(0, rarity), moons = moons, outside = false });
 
         Plugin.Log.LogInfo($"Pipe Eel registered (weight {rarity}, moons '{moons}', range {PipeEelSettings.TriggerRange}, dmg {PipeEelSettings.Damage}, canKill {PipeEelSettings.CanKill}).");

@@ -92,7 +92,7 @@ namespace MobPack.Mobs
             MobFactory.Build<ShepherdAI>(spec, out var type, out var node, out var kw);
             // No level types are given to LethalLib here. The moon filter and weight go into
             // MobSpawns.Entries below.
-            Enemies.RegisterEnemy(type, rarity, LethalLib.Modules.Levels.LevelTypes.None,
+            Enemies.RegisterEnemy(type, rarity, Levels.LevelTypes.None,
                 Enemies.SpawnType.Default, node, kw);
             MobSpawns.Entries.Add(new MobSpawns.Entry
             {

@@ -118,8 +118,8 @@ namespace MobPack.Mobs
             }, out EnemyType enemy, out var node, out var keyword);
 
             // Registered without level weights; MobSpawns applies the per-moon weighting.
-            LethalLib.Modules.Enemies.RegisterEnemy(enemy, rarity, Levels.LevelTypes.None,
-                LethalLib.Modules.Enemies.SpawnType.Default, node, keyword);
+            Enemies.RegisterEnemy(enemy, rarity, Levels.LevelTypes.None,
+                Enemies.SpawnType.Default, node, keyword);
 
             MobSpawns.Entries.Add(new MobSpawns.Entry
             {

@@ -129,7 +129,7 @@ namespace MobPack.Mobs
             e.isOutsideEnemy = outside;
             // LevelTypes.None matches no level. Per-moon weights come from the MobSpawns entry
             // added below.
-            LethalLib.Modules.Enemies.RegisterEnemy(
+            Enemies.RegisterEnemy(
                 e, rarity, Levels.LevelTypes.None,
                 outside ? Enemies.SpawnType.Outside : Enemies.SpawnType.Default,
                 node, key);
